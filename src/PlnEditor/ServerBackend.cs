@@ -20,6 +20,7 @@ namespace Talritia.PlnEditor
     {
         if (prtx == null)
         {
+            if (Environment.GetEnvironmentVariable(PROTEAX_DESKTOP_ENV_VAR) == null)
             Environment.SetEnvironmentVariable(PROTEAX_DESKTOP_ENV_VAR,
                                                STATIC_PROTEAX_DESKTOP_HOME);
             prtx = new ProteaxDesktop();
