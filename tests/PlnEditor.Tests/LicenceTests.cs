@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Talritia.PlnEditor.Tests
 {
+    [Collection("engine")]
     public class LicenceTests
     {
         [Fact]
