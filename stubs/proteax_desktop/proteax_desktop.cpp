@@ -356,6 +356,23 @@ static std::string as_pln(const Protein &p, bool three = false)
 	return join(v, ".");
 }
 
+// chain:site=text for each unit of p that differs from r's, or without r from the plain residue or terminal
+static std::string sites(const Protein &p, const Protein *r, const char *sep)
+{
+	std::vector<std::string> v;
+	for (size_t i = 0; i < p.chains.size(); i++) {
+		auto site = [&](const Unit &u, const Unit *ref, const std::string &where) {
+			std::string plain = u.code == 'n' ? "H" : u.code == 'c' ? "OH" : std::string(1, u.code);
+			if (text(u) != (ref ? text(*ref) : plain)) v.push_back(std::to_string(i + 1) + ":" + where + "=" + text(u));
+		};
+		const Chain &c = p.chains[i], *d = r ? &r->chains[i] : nullptr;
+		site(c.nterm, d ? &d->nterm : nullptr, "N");
+		for (size_t j = 0; j < c.res.size(); j++) site(c.res[j], d ? &d->res[j] : nullptr, std::to_string(j + 1));
+		site(c.cterm, d ? &d->cterm : nullptr, "C");
+	}
+	return join(v, sep);
+}
+
 static std::string header(const Protein &p, size_t i)
 {
 	return p.id.empty() ? "chain_" + std::to_string(i + 1) : p.id;
@@ -432,15 +449,7 @@ static std::string unary(const std::string &t, int code, const std::string &para
 		for (auto &c : p.chains) v.push_back(sequence(c, code == 1003));
 		if (code == 1016) std::sort(v.begin(), v.end());
 		return join(v, ".");
-	case 1004:
-		for (size_t i = 0; i < p.chains.size(); i++) {
-			auto &c = p.chains[i];
-			std::string n = std::to_string(i + 1) + ":";
-			if (c.nterm.x != "H") v.push_back(n + "N=" + text(c.nterm));
-			for (size_t j = 0; j < c.res.size(); j++) if (!c.res[j].x.empty()) v.push_back(n + std::to_string(j + 1) + "=" + text(c.res[j]));
-			if (c.cterm.x != "OH") v.push_back(n + "C=" + text(c.cterm));
-		}
-		return join(v, "\n");
+	case 1004: return sites(p, nullptr, "\n");
 	case 1005:
 		if (opt != "SMILES") throw Error("Unknown inline-mod-format '" + opt + "'.");
 		for (auto &c : p.chains) {
@@ -586,21 +595,12 @@ int PrtxDsk_binary_protein_func(const char *text1, const char *text2, int code, 
 	return guard([&] {
 		if (!S(params).empty()) throw Error("Unknown parameter '" + S(params) + "'.");
 		Protein r = parse(S(text2));
-		std::vector<std::string> v;
 		if (code == 3000) {
 			Protein p = parse(S(text1));
 			bool same = p.chains.size() == r.chains.size();
 			for (size_t i = 0; same && i < p.chains.size(); i++) same = p.chains[i].res.size() == r.chains[i].res.size();
 			if (!same) throw Error("The protein and the reference differ in their chains or lengths.");
-			for (size_t i = 0; i < p.chains.size(); i++) {
-				auto &c = p.chains[i], &d = r.chains[i];
-				std::string n = std::to_string(i + 1) + ":";
-				if (text(c.nterm) != text(d.nterm)) v.push_back(n + "N=" + text(c.nterm));
-				for (size_t j = 0; j < c.res.size(); j++)
-					if (text(c.res[j]) != text(d.res[j])) v.push_back(n + std::to_string(j + 1) + "=" + text(c.res[j]));
-				if (text(c.cterm) != text(d.cterm)) v.push_back(n + "C=" + text(c.cterm));
-			}
-			return give(join(v, ","), res, len);
+			return give(sites(p, &r, ","), res, len);
 		}
 		if (code != 3001) throw Error("Unknown function code " + std::to_string(code) + ".");
 		for (auto &item : split_top(S(text1), ',')) {
