@@ -165,11 +165,16 @@ namespace Talritia
 					throw new Exception ("Unable to load Proteax Desktop library; attempting to load '" + dll_path + "proteax_desktop.5.dll':\n" + e);
 				}
 			}
-			// The license and database are set right after the load and before any other engine
-			// call. Either call throws if the engine rejects the file.
-			check_return_code (PrtxDsk_set_license_filename (pxd_home + DEFAULT_LICENSE_FILENAME));
-			// The true argument is passed as enable_change_monitor.
-			check_return_code (PrtxDsk_set_db_filename (pxd_home + DEFAULT_DB_FILENAME, true));
+			// The license and database are set right after the load, under the same lock as every
+			// other engine call. Either call throws if the engine rejects the file.
+			mutex.WaitOne ();
+			try {
+				check_return_code (PrtxDsk_set_license_filename (pxd_home + DEFAULT_LICENSE_FILENAME));
+				// The true argument is passed as enable_change_monitor.
+				check_return_code (PrtxDsk_set_db_filename (pxd_home + DEFAULT_DB_FILENAME, true));
+			} finally {
+				mutex.ReleaseMutex();
+			}
 		}
 
 
