@@ -585,6 +585,11 @@ namespace Talritia.PlnEditor
             char X1 = X[0];
             string item1;
             string item2;
+            // The duplicate check and the insert run inside one hold of the mutex, so two
+            // concurrent registrations of the same structure can't both pass the check.
+            ProteaxDesktop.sql_mutex.WaitOne();
+            try
+            {
             prtx.dupcheck_modification_keys(
               "", key, unique_extra_key,
               X1,
@@ -620,9 +625,6 @@ namespace Talritia.PlnEditor
             // (Step 2) Register modification in the database
 
             string id = Guid.NewGuid().ToString().Replace("-", "");
-            ProteaxDesktop.sql_mutex.WaitOne();
-            try
-            {
               prtx.sql_prepare_statement(2,
                        "insert into modifications " +
                        "  (id, primary_name, structure, " +
@@ -645,8 +647,6 @@ namespace Talritia.PlnEditor
               prtx.sql_bindstring(2, 10, unique_extra_key);
               prtx.sql_bindstring(2, 11, col_X);
               prtx.sql_bindstring(2, 12, X);
-              // The duplicate check runs before this mutex is taken, so two concurrent
-              // registrations of the same structure can both pass it.
               prtx.sql_exec_dml(2);
             }
             finally
