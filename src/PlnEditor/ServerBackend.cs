@@ -14,10 +14,11 @@ namespace Talritia.PlnEditor
     /// such as the numbered SQL statement slots therefore lives in this shared object.
     /// </summary>
     private static ProteaxDesktop prtx = null;
+    private static readonly object prtx_lock = new object();
 
-    //NOT THREAD SAFE!
     private void ensure_proteax_desktop_instance()
     {
+        lock (prtx_lock)
         if (prtx == null)
         {
             if (Environment.GetEnvironmentVariable(PROTEAX_DESKTOP_ENV_VAR) == null)
