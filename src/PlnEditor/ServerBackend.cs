@@ -164,9 +164,8 @@ namespace Talritia.PlnEditor
             {
                 // Invoke wraps the toolkit's own exception in a TargetInvocationException, so the
                 // inner message is what's useful to the client. An exception raised by Invoke
-                // itself, with no inner exception, would make this line throw a
-                // NullReferenceException instead.
-                throw new Exception(e.InnerException.Message);
+                // itself, or by the cast, has no inner exception and is passed on as it is.
+                throw new Exception((e.InnerException ?? e).Message);
             }
             context.Response.Write(o);
         }
