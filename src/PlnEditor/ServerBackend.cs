@@ -356,7 +356,9 @@ namespace Talritia.PlnEditor
             }
             string formula = prtx.formula(protein_text);
             string p = info + '\n' + formula + '\n' +
-                       prtx.formula_mass_avg(formula).ToString() + '\n';
+                       prtx.formula_mass_avg(formula).ToString(
+                           System.Globalization.CultureInfo.InvariantCulture
+                       ) + '\n';
             context.Response.Write(p);
         }
         catch (Exception e)
