@@ -162,7 +162,7 @@ namespace Talritia
 					// with the path that was tried.
 					throw new Win32Exception (Marshal.GetLastWin32Error ());
 				} catch (Exception e) {
-					throw new Exception ("Unable to load Proteax Desktop library; attempting to load '" + dll_path + "proteax_desktop.5.dll':\n" + e);
+					throw new Exception ("Unable to load Proteax Desktop library; attempting to load '" + dll_path + PROTEAX_DLL_NAME + "':\n" + e);
 				}
 			}
 			// The license and database are set right after the load, under the same lock as every
