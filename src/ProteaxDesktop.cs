@@ -216,14 +216,14 @@ namespace Talritia
 			try {
 				// The ref doubles start at zero, so any field the engine leaves unset reads as 0.
 				mw = 0;
-				IntPtr ReturnedPtr1 = IntPtr.Zero;
+				IntPtr formula_ptr = IntPtr.Zero;
 				mw_delta = 0;
-				IntPtr ReturnedPtr2 = IntPtr.Zero;
+				IntPtr formula_delta_ptr = IntPtr.Zero;
 				// A char is marshalled as a single ANSI byte here, so structure_base must be
 				// representable in that code page.
-				check_return_code (PrtxDsk_check_modification_data (molfile_or_modname, what_to_check, structure_base, ref mw, ref ReturnedPtr1, ref mw_delta, ref ReturnedPtr2));
-				formula = Marshal.PtrToStringAnsi (ReturnedPtr1);
-				formula_delta = Marshal.PtrToStringAnsi (ReturnedPtr2);
+				check_return_code (PrtxDsk_check_modification_data (molfile_or_modname, what_to_check, structure_base, ref mw, ref formula_ptr, ref mw_delta, ref formula_delta_ptr));
+				formula = Marshal.PtrToStringAnsi (formula_ptr);
+				formula_delta = Marshal.PtrToStringAnsi (formula_delta_ptr);
 			} finally {
 				mutex.ReleaseMutex();
 			}
@@ -237,12 +237,12 @@ namespace Talritia
 			char terminal_endpoint, out string duplicate_name, out string d_form_duplicate_name) {
 			mutex.WaitOne ();
 			try {
-				IntPtr ReturnedPtr1 = IntPtr.Zero;
-				IntPtr ReturnedPtr2 = IntPtr.Zero;
+				IntPtr duplicate_name_ptr = IntPtr.Zero;
+				IntPtr d_form_duplicate_name_ptr = IntPtr.Zero;
 				check_return_code (PrtxDsk_dupcheck_modification_keys (id_to_exclude, structure_key, unique_extra_key,
-					terminal_endpoint, ref ReturnedPtr1, ref ReturnedPtr2));
-				duplicate_name = Marshal.PtrToStringAnsi (ReturnedPtr1);
-				d_form_duplicate_name = Marshal.PtrToStringAnsi (ReturnedPtr2);
+					terminal_endpoint, ref duplicate_name_ptr, ref d_form_duplicate_name_ptr));
+				duplicate_name = Marshal.PtrToStringAnsi (duplicate_name_ptr);
+				d_form_duplicate_name = Marshal.PtrToStringAnsi (d_form_duplicate_name_ptr);
 			} finally {
 				mutex.ReleaseMutex();
 			}
