@@ -584,9 +584,8 @@ namespace Talritia.PlnEditor
             // the same value.
             if (unique_extra_key == "") unique_extra_key = "-";
 
-            char X1 = X[0];
-            string item1;
-            string item2;
+            string duplicate_name;
+            string d_form_duplicate_name;
             // The duplicate check and the insert run inside one hold of the mutex, so two
             // concurrent registrations of the same structure can't both pass the check.
             ProteaxDesktop.sql_mutex.WaitOne();
@@ -594,25 +593,25 @@ namespace Talritia.PlnEditor
             {
             prtx.dupcheck_modification_keys(
               "", key, unique_extra_key,
-              X1,
-              out item1, out item2
+              X[0],
+              out duplicate_name, out d_form_duplicate_name
             );
-            // A non-empty item1 means an identical structure already exists; a non-empty item2
-            // means this structure equals the D-form of an existing one. Either case stops
-            // registration before anything is written.
-            if (item1 != "" || item2 != "")
+            // A non-empty duplicate_name means an identical structure already exists; a non-empty
+            // d_form_duplicate_name means this structure equals the D-form of an existing one.
+            // Either case stops registration before anything is written.
+            if (duplicate_name != "" || d_form_duplicate_name != "")
             {
                 string regis_msgs = "";
-                if (item1 != "")
+                if (duplicate_name != "")
                     regis_msgs = regis_msgs +
-                                 "The \"" + item1 +
+                                 "The \"" + duplicate_name +
                                  "\" modification in the database " +
                                  "is identical to this structure.";
-                if (item2 != "")
+                if (d_form_duplicate_name != "")
                 {
                     if (regis_msgs != "")  regis_msgs += "\n";
                     regis_msgs = regis_msgs +
-                              "The D-form of the \"" + item2 +
+                              "The D-form of the \"" + d_form_duplicate_name +
                               "\" modification in the database " +
                               "is identical to this structure.\n" +
                               "Registration of D-form structures is not " +
